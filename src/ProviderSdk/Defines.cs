@@ -1,0 +1,25 @@
+using System;
+using System.Runtime.InteropServices;
+
+
+namespace UpmCom
+{
+    [Guid("72856B8E-8602-41F5-9EFE-F1CA4150B24F")]
+	public enum UPM_PROFILE_TYPE
+	{
+        UPM_PROFILE_TYPE_UPM_MANAGED,
+        UPM_PROFILE_TYPE_UPM_TEMPORARY,
+        UPM_PROFILE_TYPE_UPM_MANDATORY,
+        UPM_PROFILE_TYPE_MS_ROAMING,
+        UPM_PROFILE_TYPE_OTHER
+	};
+
+    [Guid("A7BDB142-430F-4D6B-B284-A7D565E35489")]
+    public enum UPM_TASK_STATE
+    {
+        UPM_TASK_STATE_PENDING = 0,
+        UPM_TASK_STATE_RUNNING,
+        UPM_TASK_STATE_CANCELLED,
+        UPM_TASK_STATE_COMPLETED
+    };
+}
