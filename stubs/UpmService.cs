@@ -17,7 +17,6 @@ namespace UpmCom
         /// <summary>A reset task and its result.</summary>
         private class ResetTask
         {
-            public UPM_TASK_STATE State;
             public UInt32 ResetStatus;
             public string BackupPath;
             public List<string> FoldersCopied = new List<string>();
@@ -66,7 +65,6 @@ namespace UpmCom
                     }
                 }
             }
-            task.State = UPM_TASK_STATE.UPM_TASK_STATE_COMPLETED;
 
             lock (tasks)
             {
@@ -79,7 +77,8 @@ namespace UpmCom
         public void QueryTaskStatus(UInt32 taskId, out UPM_TASK_STATE taskState, out UInt32 status)
         {
             ResetTask task = Find(taskId, out status);
-            taskState = task?.State ?? UPM_TASK_STATE.UPM_TASK_STATE_PENDING;
+            // A reset completes before ResetProfile returns
+            taskState = task == null ? UPM_TASK_STATE.UPM_TASK_STATE_PENDING : UPM_TASK_STATE.UPM_TASK_STATE_COMPLETED;
         }
 
         public void ResetProfileResult(UInt32 taskId, out UInt32 resetStatus, out string backupPath, out object foldersCopied, out object foldersNotCopied, out UInt32 status)
