@@ -18,7 +18,7 @@ namespace Obrotro.UPM.Wmi.Example
                 {
                     string[] words = line.Split(' ', 2);
                     string rest = words.Length > 1 ? words[1] : "";
-                    Task task = UInt16.TryParse(rest, out ushort id) ? Task.GetInstance(id) : null;
+                    Task task = UInt32.TryParse(rest, out uint id) ? Task.GetInstance(id) : null;
                     switch (words[0])
                     {
                         case "ResetUpmProfile":

@@ -77,8 +77,13 @@ namespace Obrotro.UPM.Wmi.Tests
         public void GetInstanceFindsTaskByIdAndNoneForUnknownId()
         {
             Task task = Started(() => provider.ResetUpmProfile("S-2"));
-            Assert.Same(task, Task.GetInstance((ushort)task.TaskId));
-            Assert.Null(Task.GetInstance(ushort.MaxValue));
+            Assert.Same(task, Task.GetInstance(task.TaskId));
+            Assert.Null(Task.GetInstance(uint.MaxValue));
+
+            // An ID over 16 bits, as the service hands out after 65535 tasks
+            typeof(UpmCom.UpmService).GetField("lastTaskId", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 65536u);
+            Task large = Started(() => provider.ResetUpmProfile("S-2"));
+            Assert.Same(large, Task.GetInstance(large.TaskId));
         }
 
         [Fact]
@@ -99,7 +104,7 @@ namespace Obrotro.UPM.Wmi.Tests
         {
             Task task = Started(() => provider.ResetUpmProfile("S-2"));
             task.Cancel();
-            Assert.Null(Task.GetInstance((ushort)task.TaskId));
+            Assert.Null(Task.GetInstance(task.TaskId));
             Assert.False(ServiceKnows(task));
         }
 
@@ -113,9 +118,9 @@ namespace Obrotro.UPM.Wmi.Tests
             typeof(Task).GetMethod("RemoveOldTasks", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, new object[] { null, null });
 
-            Assert.Null(Task.GetInstance((ushort)old.TaskId));
+            Assert.Null(Task.GetInstance(old.TaskId));
             Assert.False(ServiceKnows(old));
-            Assert.Same(young, Task.GetInstance((ushort)young.TaskId));
+            Assert.Same(young, Task.GetInstance(young.TaskId));
         }
 
         [Fact]

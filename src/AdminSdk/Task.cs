@@ -151,7 +151,7 @@ namespace Obrotro.UPM.Wmi
         /// <param name="id">Index of the instance to return</param>
         /// <returns>The requested Task instance</returns>
         [ManagementBind]
-        public static Task GetInstance([ManagementName("TaskId")] UInt16 id)
+        public static Task GetInstance([ManagementName("TaskId")] UInt32 id)
         {
             Task instance;
             lock (tasks)
