@@ -1,11 +1,11 @@
 using System;
 using System.Management.Instrumentation;
 
-/// <summary>
-/// Provider for the new Admin WMI interface.
-/// </summary>
 namespace Obrotro.UPM.Wmi
 {
+    /// <summary>
+    /// Provider for the new Admin WMI interface.
+    /// </summary>
     public class AdminProvider : IDisposable
     {
         public AdminProvider()
