@@ -1,4 +1,4 @@
-// The start: a short host that does WMI's part for the provider. It creates an
+// A short host that does WMI's part for the provider. It creates an
 // AdminProvider, serves requests from standard input, one a line, and answers on standard
 // output; the provider's trace goes to standard error.
 using System;
@@ -10,7 +10,7 @@ namespace Obrotro.UPM.Wmi.Example
     {
         public static void Main()
         {
-            System.Diagnostics.Trace.Listeners.Add(new ConsoleTraceListener(true));
+            Trace.Listeners.Add(new ConsoleTraceListener(true));
             using (AdminProvider provider = new AdminProvider())
             {
                 string line;

@@ -8,7 +8,7 @@ using Xunit;
 namespace Obrotro.UPM.Wmi.Tests
 {
     /// <summary>
-    /// The provider's jobs, through AdminProvider and Task as the host joins them, with the
+    /// The provider, through AdminProvider and Task as the example host calls them, with the
     /// UPM service's stand-in on a temporary profile store holding S-1's Desktop folder.
     /// </summary>
     public class AdminProviderTests : IDisposable
@@ -94,7 +94,7 @@ namespace Obrotro.UPM.Wmi.Tests
             Assert.Equal("2", missing.Result);
 
             Task forgotten = Started(() => provider.ResetUpmProfile("S-2"));
-            Com.UpmService.CancelTask(forgotten.TaskId, out uint status);
+            Com.UpmService.CancelTask(forgotten.TaskId, out _);
             Assert.False(forgotten.IsComplete);
             Assert.Null(forgotten.Result);
         }
